@@ -71,7 +71,7 @@ namespace Tests
         [Fact]
         public void SignWritesSignatureThatOpenSSLVerifies()
         {
-            Assert.Equal(0, Signer(out string sLog, "-sign", Key("private.key"), "update.ini"));
+            Assert.Equal(0, Signer(out _, "-sign", Key("private.key"), "update.ini"));
             Assert.Equal(0, SignerKeys.OpenSSL(strWorkDir, "dgst -sha256 -verify \"" + Key("public.pem") + "\" -signature sign.txt update.ini"));
         }
 
@@ -79,7 +79,7 @@ namespace Tests
         public void SignRefusesAFileNotNamedUpdateIni()
         {
             File.Copy(Path.Combine(strWorkDir, "update.ini"), Path.Combine(strWorkDir, "other.ini"));
-            Assert.Equal(255, Signer(out string sLog, "-sign", Key("private.key"), "other.ini"));
+            Assert.Equal(255, Signer(out _, "-sign", Key("private.key"), "other.ini"));
             Assert.False(File.Exists(Path.Combine(strWorkDir, "sign.txt")));
         }
 

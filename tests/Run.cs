@@ -13,6 +13,7 @@ namespace Tests
     static class Run
     {
         public static readonly string strRegistryPath = NewFolder();
+        static readonly string strPath = StubsFolder() + ":" + Environment.GetEnvironmentVariable("PATH");
 
         static Run()
         {
@@ -27,14 +28,17 @@ namespace Tests
             return sPath;
         }
 
-        public static string RepoRoot()
+        /// <summary>
+        /// The project's stubs/ folder, found above the test output folder.
+        /// </summary>
+        static string StubsFolder()
         {
             DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!Directory.Exists(Path.Combine(dir.FullName, "stubs")))
             {
                 dir = dir.Parent;
             }
-            return dir.FullName;
+            return Path.Combine(dir.FullName, "stubs");
         }
 
         /// <summary>
@@ -68,7 +72,7 @@ namespace Tests
             };
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = strRegistryPath;
             info.EnvironmentVariables["TMPDIR"] = sTemp;
-            info.EnvironmentVariables["PATH"] = Path.Combine(RepoRoot(), "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.EnvironmentVariables["PATH"] = strPath;
             using (Process proc = Process.Start(info))
             {
                 proc.WaitForExit();
