@@ -18,6 +18,8 @@ namespace Tests
             OpenSSL(strDir, "req -newkey rsa:2048 -nodes -keyout private.key -out signer.csr -subj \"/C=US/O=weldaVo LLC/CN=Signer\"");
             OpenSSL(strDir, "x509 -req -in signer.csr -CA ca.crt -CAkey ca.key -CAcreateserial -out cert.crt -days 30");
             OpenSSL(strDir, "pkey -in private.key -pubout -out public.pem");
+            OpenSSL(strDir, "genpkey -algorithm RSA -out other.key");
+            OpenSSL(strDir, "pkey -in other.key -pubout -out other.pem");
         }
 
         public static int OpenSSL(string sWorkDir, string sArgs)
@@ -59,13 +61,20 @@ namespace Tests
         }
 
         /// <summary>
-        /// Signs update.ini with openssl, appends sChange to it, then verifies it with ConfigFileSigner.
+        /// Signs update.ini with openssl and sKey, appends sChange to it, then verifies it with ConfigFileSigner and the key's pair.
         /// </summary>
-        int VerifySigned(out string sLog, string sChange = "")
+        int VerifySigned(out string sLog, string sChange = "", string sKey = "private.key", string sPublicKey = "public.pem")
         {
-            SignerKeys.OpenSSL(strWorkDir, "dgst -sha256 -sign \"" + Key("private.key") + "\" -out sign.txt update.ini");
+            SignerKeys.OpenSSL(strWorkDir, "dgst -sha256 -sign \"" + Key(sKey) + "\" -out sign.txt update.ini");
             File.AppendAllText(Path.Combine(strWorkDir, "update.ini"), sChange);
-            return Signer(out sLog, "-verify", Key("public.pem"), "sign.txt", Key("cert.crt"), "update.ini");
+            return Signer(out sLog, "-verify", Key(sPublicKey), "sign.txt", Key("cert.crt"), "update.ini");
+        }
+
+        [Fact]
+        public void RefusesWrongArgumentCountOrUnknownFlag()
+        {
+            Assert.Equal(255, Signer(out _, "-verify", Key("public.pem"), "sign.txt", "update.ini"));
+            Assert.Equal(255, Signer(out _, "-check", Key("public.pem"), "sign.txt", Key("cert.crt"), "update.ini"));
         }
 
         [Fact]
@@ -95,6 +104,13 @@ namespace Tests
         {
             Assert.Equal(255, VerifySigned(out string sLog, "Version=6.6\n"));
             Assert.Contains("Verification did not return OK", sLog);
+        }
+
+        [Fact]
+        public void VerifyRefusesSignatureByAKeyThatIsNotTheCertificates()
+        {
+            Assert.Equal(255, VerifySigned(out string sLog, "", "other.key", "other.pem"));
+            Assert.Contains("not the certificate's public key", sLog);
         }
 
         [Fact]

@@ -63,6 +63,16 @@ namespace ConfigFileSigner
                             writeToLog("Verification of signed update.ini was successful.");
                         }
                     }
+                    else
+                    {
+                        writeToLog("Command not executed. 1st value was neither -sign nor -verify");
+                        Environment.ExitCode = -1;
+                    }
+                }
+                else
+                {
+                    writeToLog("Command not executed. Expected -sign with 2 values or -verify with 4 values");
+                    Environment.ExitCode = -1;
                 }
 
                 return Environment.ExitCode;
@@ -92,6 +102,12 @@ namespace ConfigFileSigner
                     Process proc;
                     proc = Process.Start(sOpenSSLPath, "dgst -sha256 -sign \"" + sArgs[1] + "\" -out sign.txt \"" + sArgs[2] + "\"");
                     proc.WaitForExit();
+
+                    if (proc.ExitCode != 0)
+                    {
+                        writeToLog("Openssl dgst sign command failed.");
+                        Environment.ExitCode = -1;
+                    }
                 }
                 else
                 {
@@ -163,9 +179,9 @@ namespace ConfigFileSigner
                         writeToLog("Openssl dgst verify command executed. Verification was successful.");
                     }
 
-                    //Call openssl x509 command to obtain issuer and subject values of certificate    
+                    //Call openssl x509 command to obtain issuer and subject values and the public key of certificate    
                     File.Delete(sCrtVerifyFilePath);
-                    Process OpenSSLCommand = new Process { StartInfo = { FileName = sOpenSSLPath, Arguments = "x509 -in \"" + sArgs[3].Trim('"') + "\" -text -out \"" + sCrtVerifyFilePath + "\"" } };
+                    Process OpenSSLCommand = new Process { StartInfo = { FileName = sOpenSSLPath, Arguments = "x509 -in \"" + sArgs[3].Trim('"') + "\" -text -pubkey -out \"" + sCrtVerifyFilePath + "\"" } };
                     OpenSSLCommand.Start();
                     OpenSSLCommand.WaitForExit();
 
@@ -175,6 +191,13 @@ namespace ConfigFileSigner
                         string[] aOpenSSLOutput = File.ReadAllLines(sCrtVerifyFilePath);
                         string sCertIssuerCN = "";
                         string sCertSubjectCN = "";
+
+                        //The signature was verified with the public key passed in: it must be the certificate's own key
+                        if (!string.Join("\n", aOpenSSLOutput).Contains(string.Join("\n", File.ReadAllLines(sArgs[1].Trim('"'))).Trim()))
+                        {
+                            writeToLog("Public key used to verify the signature is not the certificate's public key.");
+                            Environment.ExitCode = -1;
+                        }
 
                         foreach (string sLine in aOpenSSLOutput)
                         {
@@ -208,7 +231,7 @@ namespace ConfigFileSigner
                                         {
                                             foreach (string sIssuer in sIssuerCN.Split(','))
                                             {
-                                                bCmpIssuer = ValidCompare(sCertIssuerCN.Trim(), sIssuer);
+                                                bCmpIssuer = ValidCompare(sCertIssuerCN.Trim(), sIssuer.Trim());
 
                                                 if (bCmpIssuer)
                                                 {
@@ -263,7 +286,7 @@ namespace ConfigFileSigner
                                         {
                                             foreach (string sSubject in sSubjectCN.Split(','))
                                             {
-                                                bCmpSubject = ValidCompare(sCertSubjectCN.Trim(), sSubject);
+                                                bCmpSubject = ValidCompare(sCertSubjectCN.Trim(), sSubject.Trim());
 
                                                 if (bCmpSubject)
                                                 {
