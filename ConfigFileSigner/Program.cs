@@ -36,7 +36,7 @@ namespace ConfigFileSigner
             {
                 if (args.Length == 5 || args.Length == 3)
                 {
-                    string sOpenSSLPath = Environment.GetEnvironmentVariable("OPENSSLPATH", System.EnvironmentVariableTarget.Machine);
+                    string sOpenSSLPath = Environment.GetEnvironmentVariable("OPENSSLPATH", EnvironmentVariableTarget.Machine);
 
                     if (sOpenSSLPath == null)
                     {
@@ -99,8 +99,7 @@ namespace ConfigFileSigner
                     (sArgs[1].EndsWith(".pem")) || sArgs[1].EndsWith(".pem\"")) &&
                     (sArgs[2].EndsWith("update.ini") || sArgs[2].EndsWith("update.ini\"")))
                 {
-                    Process proc;
-                    proc = Process.Start(sOpenSSLPath, "dgst -sha256 -sign \"" + sArgs[1] + "\" -out sign.txt \"" + sArgs[2] + "\"");
+                    Process proc = Process.Start(sOpenSSLPath, "dgst -sha256 -sign \"" + sArgs[1] + "\" -out sign.txt \"" + sArgs[2] + "\"");
                     proc.WaitForExit();
 
                     if (proc.ExitCode != 0)
@@ -189,8 +188,8 @@ namespace ConfigFileSigner
                     if (File.Exists(sCrtVerifyFilePath))
                     {
                         string[] aOpenSSLOutput = File.ReadAllLines(sCrtVerifyFilePath);
-                        string sCertIssuerCN = "";
-                        string sCertSubjectCN = "";
+                        string sCertIssuerO = "";
+                        string sCertSubjectO = "";
 
                         //The signature was verified with the public key passed in: it must be the certificate's own key
                         if (!string.Join("\n", aOpenSSLOutput).Contains(string.Join("\n", File.ReadAllLines(sArgs[1].Trim('"'))).Trim()))
@@ -207,7 +206,7 @@ namespace ConfigFileSigner
                                 {
                                     if (sLineValue.Contains("O = "))
                                     {
-                                        sCertIssuerCN = sLineValue.Split('=')[1];
+                                        sCertIssuerO = sLineValue.Split('=')[1];
                                     }
                                 }
 
@@ -216,22 +215,22 @@ namespace ConfigFileSigner
 
                                 if (hKeySettings != null)
                                 {
-                                    string sIssuerCN = "";
+                                    string sIssuers = "";
 
                                     if (hKeySettings.GetValueNames().Contains("Issuer"))
                                     {
-                                        sIssuerCN = hKeySettings.GetValue("Issuer").ToString();
+                                        sIssuers = hKeySettings.GetValue("Issuer").ToString();
                                     }
 
-                                    if (sIssuerCN != "")
+                                    if (sIssuers != "")
                                     {
                                         writeToLog("Using non-default issuer values obtained from registry");
 
-                                        if (sIssuerCN.Contains(","))
+                                        if (sIssuers.Contains(","))
                                         {
-                                            foreach (string sIssuer in sIssuerCN.Split(','))
+                                            foreach (string sIssuer in sIssuers.Split(','))
                                             {
-                                                bCmpIssuer = ValidCompare(sCertIssuerCN.Trim(), sIssuer.Trim());
+                                                bCmpIssuer = ValidCompare(sCertIssuerO.Trim(), sIssuer.Trim());
 
                                                 if (bCmpIssuer)
                                                 {
@@ -241,19 +240,19 @@ namespace ConfigFileSigner
                                         }
                                         else
                                         {
-                                            bCmpIssuer = ValidCompare(sCertIssuerCN.Trim(), sIssuerCN);
+                                            bCmpIssuer = ValidCompare(sCertIssuerO.Trim(), sIssuers);
                                         }
                                     }
                                     else
                                     {
                                         writeToLog("Using weldaVo cert default issuer value");
-                                        bCmpIssuer = ValidCompare(sCertIssuerCN.Trim(), "Symantec Corporation");
+                                        bCmpIssuer = ValidCompare(sCertIssuerO.Trim(), "Symantec Corporation");
                                     }
                                 }
                                 else
                                 {
                                     writeToLog("Using weldaVo cert default issuer value");
-                                    bCmpIssuer = ValidCompare(sCertIssuerCN.Trim(), "Symantec Corporation");
+                                    bCmpIssuer = ValidCompare(sCertIssuerO.Trim(), "Symantec Corporation");
                                 }
                             }
 
@@ -263,7 +262,7 @@ namespace ConfigFileSigner
                                 {
                                     if (sLineValue.Contains("O = "))
                                     {
-                                        sCertSubjectCN = sLineValue.Split('=')[1];
+                                        sCertSubjectO = sLineValue.Split('=')[1];
                                     }
                                 }
                                 RegistryKey hKeyLocalMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
@@ -271,22 +270,22 @@ namespace ConfigFileSigner
 
                                 if (hKeySettings != null)
                                 {
-                                    string sSubjectCN = "";
+                                    string sSubjects = "";
 
                                     if (hKeySettings.GetValueNames().Contains("Subject"))
                                     {
-                                        sSubjectCN = hKeySettings.GetValue("Subject").ToString();
+                                        sSubjects = hKeySettings.GetValue("Subject").ToString();
                                     }
 
-                                    if (sSubjectCN != "")
+                                    if (sSubjects != "")
                                     {
                                         writeToLog("Using non-default subject values obtained from registry");
 
-                                        if (sSubjectCN.Contains(","))
+                                        if (sSubjects.Contains(","))
                                         {
-                                            foreach (string sSubject in sSubjectCN.Split(','))
+                                            foreach (string sSubject in sSubjects.Split(','))
                                             {
-                                                bCmpSubject = ValidCompare(sCertSubjectCN.Trim(), sSubject.Trim());
+                                                bCmpSubject = ValidCompare(sCertSubjectO.Trim(), sSubject.Trim());
 
                                                 if (bCmpSubject)
                                                 {
@@ -296,19 +295,19 @@ namespace ConfigFileSigner
                                         }
                                         else
                                         {
-                                            bCmpSubject = ValidCompare(sCertSubjectCN.Trim(), sSubjectCN);
+                                            bCmpSubject = ValidCompare(sCertSubjectO.Trim(), sSubjects);
                                         }
                                     }
                                     else
                                     {
                                         writeToLog("Using weldaVo cert default subject value");
-                                        bCmpSubject = ValidCompare(sCertSubjectCN.Trim(), "weldaVo LLC");
+                                        bCmpSubject = ValidCompare(sCertSubjectO.Trim(), "weldaVo LLC");
                                     }
                                 }
                                 else
                                 {
                                     writeToLog("Using weldaVo cert default subject value");
-                                    bCmpSubject = ValidCompare(sCertSubjectCN.Trim(), "weldaVo LLC");
+                                    bCmpSubject = ValidCompare(sCertSubjectO.Trim(), "weldaVo LLC");
                                 }
 
                                 break;
@@ -355,9 +354,9 @@ namespace ConfigFileSigner
         }
 
         /// <summary>
-        /// Function to write everything us into a log
+        /// Function to write a message into the log
         /// </summary>
-        /// <param name="strMessage">Message to log, appeneded with a Timestamp</param>
+        /// <param name="strMessage">Message to log, appended with a Timestamp</param>
         static void writeToLog(string strMessage)
         {
             try
