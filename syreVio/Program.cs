@@ -21,7 +21,7 @@ namespace syreVio
             {
                 return -1;
             }
-            return GetFileBitness(args[0].ToString());
+            return GetFileBitness(args[0]);
         }
 
         private static int GetFileBitness(string strApps)
@@ -63,7 +63,7 @@ namespace syreVio
 						MachineType mType = GetMachineType(tempResolvedPath);
 						// Anything not x64, including Itanium, Native or an unlisted machine code,
 						// is reported as 32-bit and returns 1.
-						if (mType.ToString() == "x64" )
+						if (mType == MachineType.x64)
 						{
 							writeToLog("Determined that " + tempResolvedPath + " has bitness equal to x64");
 							return 0; 
